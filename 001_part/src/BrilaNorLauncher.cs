@@ -588,7 +588,7 @@ internal static class BrilaNorLauncher
         string full = Path.GetFullPath(Path.Combine(dir, rel));
         // The trailing separator keeps a sibling folder with the same prefix out, e.g. C:\Game2\x
         // against the folder C:\Game.
-        if (!full.StartsWith(Path.GetFullPath(dir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return null;                                        // never outside the folder
         return full;
     }
