@@ -62,8 +62,9 @@ static class BrilaNorSetup
                     {
                         var dest = Path.GetFullPath(Path.Combine(target, e.FullName.Replace('/', Path.DirectorySeparatorChar)));
                         // An entry whose resolved path does not start with the target's full path
-                        // is skipped instead of written.
-                        if (!dest.StartsWith(Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase)) continue;
+                        // and a separator is skipped instead of written, so a sibling folder with
+                        // the same prefix (C:\BrilaNor2) stays out too.
+                        if (!dest.StartsWith(Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                         // Entries whose names end in '/' are directories.
                         if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));
