@@ -99,13 +99,19 @@ static class Desktop
         }
     }
 
+    /// <summary>The ids of the visible windows with exactly this title, oldest first.</summary>
+    public static string[] Visible(string title)
+    {
+        return Xdo("search --onlyvisible --name \"^" + title + "$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
     /// <summary>Waits for a visible window with exactly this title and returns its id.</summary>
     public static string Window(string title)
     {
         for (int i = 0; i < 100; i++)
         {
-            string ids = Xdo("search --onlyvisible --name \"^" + title + "$\"");
-            if (ids.Length > 0) return ids.Split('\n').Last();
+            string[] ids = Visible(title);
+            if (ids.Length > 0) return ids.Last();
             Thread.Sleep(200);
         }
         throw new TimeoutException("no window " + title);
@@ -116,7 +122,7 @@ static class Desktop
     {
         string box = Window(title);
         // A key sent while the box is still being mapped is lost, so it is sent until the box goes.
-        for (int i = 0; i < 50 && Xdo("search --onlyvisible --name \"^" + title + "$\"").Split('\n').Contains(box); i++)
+        for (int i = 0; i < 50 && Visible(title).Contains(box); i++)
         {
             Xdo("key --window " + box + " Return");
             Thread.Sleep(300);

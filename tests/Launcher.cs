@@ -100,6 +100,7 @@ public class Launcher
         server.Start();
         try
         {
+            int port = ((IPEndPoint)server.LocalEndpoint).Port;
             string dir = Desktop.NewFolder();
             File.WriteAllText(Path.Combine(dir, "brilanor.xml"), "<address> 127.0.0.1 </address><port>1</port>");
             Desktop.Call("ReadServer", dir);
@@ -107,10 +108,10 @@ public class Launcher
             // The copy in the data folder comes first.
             Directory.CreateDirectory(Path.Combine(dir, "data"));
             File.WriteAllText(Path.Combine(dir, "data", "brilanor.xml"),
-                "<address>127.0.0.1</address><port>" + ((IPEndPoint)server.LocalEndpoint).Port + "</port>");
+                "<address>127.0.0.1</address><port>" + port + "</port>");
             Desktop.Call("ReadServer", dir);
             Assert.Equal("127.0.0.1", Desktop.Get("pingHost"));
-            Assert.Equal(((IPEndPoint)server.LocalEndpoint).Port, Desktop.Get("pingPort"));
+            Assert.Equal(port, Desktop.Get("pingPort"));
 
             Desktop.Set("pingMs", -2);
             Assert.Equal("Ragnarok  |  BrilaNor  |  ping ...", Desktop.Call("PingText"));

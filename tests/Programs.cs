@@ -53,7 +53,7 @@ public class Programs
         Process p = Launch(game, "", NoServer);
         string window = Desktop.Window("BrilaNor");
         // PLAY is enabled once the update has given up.
-        for (int i = 0; i < 40 && Desktop.Xdo("search --onlyvisible --name \"^BrilaNor$\"").Length > 0; i++)
+        for (int i = 0; i < 40 && Desktop.Visible("BrilaNor").Length > 0; i++)
         {
             Desktop.Click(window, 150, 505);
             Thread.Sleep(500);
