@@ -150,6 +150,11 @@ public class Programs
         return folder;
     }
 
+    private static Process Setup(string folder)
+    {
+        return Desktop.Start(Path.Combine(folder, "BrilaNor-Setup.exe"), "", folder, "");
+    }
+
     private static void Add(ZipArchive zip, string name, string text)
     {
         using (StreamWriter w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(text);
@@ -169,7 +174,7 @@ public class Programs
         string target = Path.Combine(folder, @"C:\BrilaNor");
         Directory.CreateDirectory(target);
         File.WriteAllText(Path.Combine(target, "BrilaNor.exe"), "old launcher");
-        Process p = Desktop.Start(Path.Combine(folder, "BrilaNor-Setup.exe"), "", folder, "");
+        Process p = Setup(folder);
         Desktop.Accept("BrilaNor Setup");               // install to C:\BrilaNor
         Desktop.Accept("BrilaNor Setup");               // over the BrilaNor that is there
         Desktop.Accept("BrilaNor Setup");               // BrilaNor is installed in
@@ -183,13 +188,13 @@ public class Programs
     public void InstallerWithoutItsZipOrWithABrokenOneFailsWith1()
     {
         string folder = Installer(null);
-        Process p = Desktop.Start(Path.Combine(folder, "BrilaNor-Setup.exe"), "", folder, "");
+        Process p = Setup(folder);
         Desktop.Accept("BrilaNor Setup");               // the zip must be beside it
         Assert.Equal(1, Desktop.Exit(p));
         Assert.Empty(Directory.GetDirectories(folder));
 
         File.WriteAllText(Path.Combine(folder, "BrilaNor-Client.zip"), "not a zip");
-        p = Desktop.Start(Path.Combine(folder, "BrilaNor-Setup.exe"), "", folder, "");
+        p = Setup(folder);
         Desktop.Accept("BrilaNor Setup");               // install to C:\BrilaNor
         Desktop.Accept("BrilaNor Setup");               // Setup failed
         Assert.Equal(1, Desktop.Exit(p));
