@@ -142,7 +142,7 @@ public class Programs
     private static string Installer(Action<ZipArchive> client)
     {
         string folder = Desktop.NewFolder();
-        string built = Path.Combine(Desktop.Root, "002_part", "bin", Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48");
+        string built = Path.Combine(Desktop.Root, "BrilaNor-Setup", "bin", Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48");
         File.Copy(Path.Combine(built, "BrilaNor-Setup.exe"), Path.Combine(folder, "BrilaNor-Setup.exe"));
         if (client != null)
             using (ZipArchive zip = ZipFile.Open(Path.Combine(folder, "BrilaNor-Client.zip"), ZipArchiveMode.Create))
