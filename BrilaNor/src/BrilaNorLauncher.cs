@@ -115,7 +115,7 @@ internal static class BrilaNorLauncher
     private static int pingPort;
 
     private static string logFile;
-    private static System.Threading.Mutex singleInstance;
+    private static Mutex singleInstance;
 
     /// <summary>
     /// Every uncertain case answers true (connected). True switches the login-screen buttons off,
@@ -230,7 +230,7 @@ internal static class BrilaNorLauncher
             // Wait up to six seconds for the page's window to appear, then raise it.
             for (int i = 0; i < 24 && w == IntPtr.Zero; i++)
             {
-                System.Threading.Thread.Sleep(250);
+                Thread.Sleep(250);
                 w = FindSignUpWindow();
             }
             if (w != IntPtr.Zero) BringToFront(w);
@@ -273,7 +273,7 @@ internal static class BrilaNorLauncher
                     {
                         try
                         {
-                            System.IO.File.AppendAllText(Path.Combine(appDir, "click-debug.txt"),
+                            File.AppendAllText(Path.Combine(appDir, "click-debug.txt"),
                                 DateTime.Now.ToString("HH:mm:ss") +
                                 "  client " + dr.Right + "x" + dr.Bottom +
                                 "  from centre " + (dc.X - dr.Right / 2) + "," + (dc.Y - dr.Bottom / 2) +
@@ -311,7 +311,7 @@ internal static class BrilaNorLauncher
                         {
                             swallowUp = true;
                             // Open the page off the hook thread; the game never sees this press.
-                            System.Threading.ThreadPool.QueueUserWorkItem(delegate { OpenSignUpPage(); });
+                            ThreadPool.QueueUserWorkItem(delegate { OpenSignUpPage(); });
                             return (IntPtr)1;
                         }                                        // other clicks fall through
                     }
@@ -871,7 +871,7 @@ internal static class BrilaNorLauncher
             bool first;
             // Held in a static field, the mutex stays owned for the life of the process. The
             // Local\ prefix scopes it to the user's session.
-            singleInstance = new System.Threading.Mutex(true, @"Local\BrilaNor-Launcher", out first);
+            singleInstance = new Mutex(true, @"Local\BrilaNor-Launcher", out first);
             if (!first)
             {
                 FocusRunningGame();
@@ -955,7 +955,7 @@ internal static class BrilaNorLauncher
         try
         {
             string file = Path.Combine(dir, "exit-button.txt");
-            System.Text.RegularExpressions.MatchCollection vals = System.Text.RegularExpressions.Regex.Matches(
+            MatchCollection vals = Regex.Matches(
                 File.ReadAllText(file), "-?[0-9]+");
             // The first four integers in the file, in any layout, are left, top, right and bottom
             // from the centre. With fewer than four, the built-in box is kept.
@@ -1355,7 +1355,7 @@ internal static class BrilaNorLauncher
             };
             closeBtn.Click += delegate { PlayRequested = false; Close(); };
 
-            this.MouseDown += new MouseEventHandler(DragStart);
+            this.MouseDown += DragStart;
             auto.CheckedChanged += delegate
             {
                 // Stores the player's choice directly, so a player who has turned it off is not
@@ -1436,15 +1436,15 @@ internal static class BrilaNorLauncher
         private void BeginWork()
         {
             // The news and the update run in parallel.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate { LoadNews(); }));
-            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate
+            ThreadPool.QueueUserWorkItem(delegate { LoadNews(); });
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 UpdateResult res = RunUpdate(dir, delegate(string text, double f)
                 {
                     // Progress arrives on a pool thread and is marshalled to the UI thread.
-                    SafeInvoke(new Action(delegate { status.Text = text; bar.Value = f; }));
+                    SafeInvoke(delegate { status.Text = text; bar.Value = f; });
                 });
-                SafeInvoke(new Action(delegate
+                SafeInvoke(delegate
                 {
                     status.Text = res.Message.Length > 0 ? res.Message : status.Text;
                     bar.Value = res.Ok ? 1.0 : 0.0;
@@ -1468,8 +1468,8 @@ internal static class BrilaNorLauncher
                         };
                         autoTimer.Start();
                     }
-                }));
-            }));
+                });
+            });
         }
 
         private void SafeInvoke(Action a)
@@ -1487,7 +1487,7 @@ internal static class BrilaNorLauncher
                 using (TimeoutClient c = new TimeoutClient(6000)) { text = Encoding.UTF8.GetString(c.DownloadData(NewsUrl)); }
             }
             catch (Exception ex) { Log("news failed: " + ex.Message); }
-            SafeInvoke(new Action(delegate { ShowNews(text); }));
+            SafeInvoke(delegate { ShowNews(text); });
         }
 
         /// <summary>
@@ -1549,12 +1549,12 @@ internal static class BrilaNorLauncher
             // These pauses and DoEvents calls let it paint, and anything covering the window would
             // appear in the image.
             Application.DoEvents();
-            System.Threading.Thread.Sleep(300);
+            Thread.Sleep(300);
             Application.DoEvents();
             TopMost = true;
             Activate();
             Application.DoEvents();
-            System.Threading.Thread.Sleep(400);
+            Thread.Sleep(400);
             Application.DoEvents();
             using (Bitmap bmp = new Bitmap(W, H))
             {
