@@ -734,17 +734,17 @@ internal static class BrilaNorLauncher
                 if (!Regex.IsMatch(hex, "^[0-9a-f]{64}$")) continue;
                 // The list is read as Latin-1; a name written in the ANSI code page is restored.
                 string declaredRel = AnsiName(f[1], 28591);
-                bool launcherOnly;
-                string target = PatchTarget(dir, declaredRel, out launcherOnly);
+                bool isLauncher;
+                string target = PatchTarget(dir, declaredRel, out isLauncher);
                 if (target == null) continue;                  // a bad path or a forbidden file type
                 // The launcher is compared with the running file, since its target is the .new copy.
-                if (launcherOnly && launcherHash == hex) continue;   // already this version
+                if (isLauncher && launcherHash == hex) continue;   // already this version
                 // Every other entry is hashed on disk, so a file that already matches is never
                 // fetched again, even after a failed run.
-                if (!launcherOnly && File.Exists(target) && Sha256Of(target) == hex) continue;
+                if (!isLauncher && File.Exists(target) && Sha256Of(target) == hex) continue;
                 // Job layout: hash, full target path, launcher flag, and the path as written (used
                 // for logs and the game-executable check).
-                todo.Add(new object[] { hex, target, launcherOnly, f[1].Trim() });
+                todo.Add(new object[] { hex, target, isLauncher, f[1].Trim() });
             }
 
             bool allOk = true;
@@ -756,11 +756,10 @@ internal static class BrilaNorLauncher
                 string target = (string)job[1];
                 string rel = (string)job[3];
                 bool isLauncher = (bool)job[2];
-                int idx = done;
-                string label = "Updating... (" + idx + " of " + todo.Count + ")";
+                string label = "Updating... (" + done + " of " + todo.Count + ")";
                 // This is the fraction before the file starts, e.g. job 3 of 8 starts at 2/8 =
                 // 0.25.
-                progress(label, (double)(idx - 1) / todo.Count);
+                progress(label, (double)(done - 1) / todo.Count);
                 // Downloaded beside the target first, then copied over it.
                 string tmp = target + ".patch-new";
                 try
@@ -774,7 +773,7 @@ internal static class BrilaNorLauncher
                         double part = total > 0 ? (double)got / total : 0.5;
                         progress(label + (total > 1000000
                                  ? "   " + (got / 1048576) + " of " + (total / 1048576) + " MB" : ""),
-                                 ((idx - 1) + part) / todo.Count);
+                                 ((done - 1) + part) / todo.Count);
                     });
                     // The hash is checked before the target is touched, so a bad download never
                     // replaces the file in place.
@@ -859,12 +858,12 @@ internal static class BrilaNorLauncher
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         logFile = Path.Combine(dir, "launcher.log");
 
-        bool updateOnly = false;
+        bool skipInstanceCheck = false;
         // Both switches skip the single-instance check, so these runs can start beside an open
         // launcher.
-        foreach (string a in args) if (a == "--update-only" || a == "--screenshot") updateOnly = true;
+        foreach (string a in args) if (a == "--update-only" || a == "--screenshot") skipInstanceCheck = true;
 
-        if (!updateOnly)
+        if (!skipInstanceCheck)
         {
             // Two launches at once leave two updaters rewriting the same files. If the game is
             // already running, bring it forward instead of opening a second window.
@@ -883,12 +882,12 @@ internal static class BrilaNorLauncher
         Application.SetCompatibleTextRenderingDefault(false);
         CleanOldLauncher(dir);
 
-        bool updateCheck = false;
+        bool updateOnly = false;
         bool screenshot = false;
         string shotPath = null;
         for (int i = 0; i < args.Length; i++)
         {
-            if (args[i] == "--update-only") updateCheck = true;
+            if (args[i] == "--update-only") updateOnly = true;
             // --screenshot needs a path after it; without one, no snapshot is taken.
             if (args[i] == "--screenshot" && i + 1 < args.Length) { screenshot = true; shotPath = args[i + 1]; }
         }
@@ -912,7 +911,7 @@ internal static class BrilaNorLauncher
         }
 
         // Silent run: update, log the outcome, start nothing.
-        if (updateCheck)
+        if (updateOnly)
         {
             UpdateResult r = RunUpdate(dir, delegate { });
             Log("update-only: " + r.Message + " verified=" + r.Verified + " ok=" + r.Ok +
