@@ -14,10 +14,10 @@ static class BrilaNorSetup
     {
         Application.EnableVisualStyles();
 
-        var outDir = AppDomain.CurrentDomain.BaseDirectory;
-        var zip = Path.Combine(outDir, "BrilaNor-Client.zip");
+        var setupDir = AppDomain.CurrentDomain.BaseDirectory;
+        var zip = Path.Combine(setupDir, "BrilaNor-Client.zip");
         if (!File.Exists(zip)) {
-            MessageBox.Show("BrilaNor-Client.zip must be in the same folder as this setup program:\n" + outDir,
+            MessageBox.Show("BrilaNor-Client.zip must be in the same folder as this setup program:\n" + setupDir,
                 "BrilaNor Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
@@ -91,8 +91,7 @@ static class BrilaNorSetup
                 // Shortcut to BrilaNor.exe on the desktop.
                 try {
                     // A shortcut failure is swallowed and does not fail the install.
-                    var shellT = Type.GetTypeFromProgID("WScript.Shell");
-                    dynamic shell = Activator.CreateInstance(shellT);
+                    dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                     string lnkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "BrilaNor.lnk");
                     dynamic lnk = shell.CreateShortcut(lnkPath);
                     lnk.TargetPath = Path.Combine(target, "BrilaNor.exe");
