@@ -88,9 +88,12 @@ static class Desktop
         return Process.Start(psi);
     }
 
-    public static string Xdo(string args)
+    public static string Xdo(string args) { return Output("xdotool", args); }
+
+    /// <summary>Runs a command to its end and returns what it printed, trimmed.</summary>
+    private static string Output(string exe, string args)
     {
-        ProcessStartInfo psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        ProcessStartInfo psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         using (Process p = Process.Start(psi))
         {
             string output = p.StandardOutput.ReadToEnd();
@@ -153,8 +156,7 @@ static class Desktop
                     int at = Array.IndexOf(cmd, Path.Combine(folder, name));
                     if (at < 0) continue;
                     args = string.Join(" ", cmd.Skip(at + 1));
-                    ProcessStartInfo psi = new ProcessStartInfo("readlink", Path.Combine(d, "cwd")) { UseShellExecute = false, RedirectStandardOutput = true };
-                    using (Process r = Process.Start(psi)) cwd = r.StandardOutput.ReadToEnd().Trim();
+                    cwd = Output("readlink", Path.Combine(d, "cwd"));
                     return int.Parse(Path.GetFileName(d));
                 }
                 catch (IOException) { }
